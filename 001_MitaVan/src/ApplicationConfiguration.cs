@@ -1,0 +1,15 @@
+namespace MitaVan
+{
+    internal static class ApplicationConfiguration
+    {
+        /// <summary>
+        /// Call before any window is created, since these settings apply application-wide.
+        /// </summary>
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.SetHighDpiMode(HighDpiMode.SystemAware);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace FendeTro.Models;
+
+public sealed class Bookmark
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string Url { get; set; } = "";
+    public string FaviconUrl { get; set; } = "";
+}
