@@ -9,7 +9,9 @@ namespace MitaVan
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if NET
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }
