@@ -395,7 +395,7 @@ public sealed partial class MainWindow : Window
         await _engines.WipePermanentAsync();
 
         // Clear the UI immediately without disposing native WebView2 to avoid shutdown freezes
-        BrowserHost.Children.Clear();
+        PortalHostContainer.Children.Clear();
         AddressBox.Text = "";
         _portalService.ActivePortal = null;
         
@@ -447,18 +447,6 @@ public sealed partial class MainWindow : Window
                 }
             }
             catch { }
-        }
-    }
-
-    private async Task ApplyShieldScriptsAsync()
-    {
-        foreach (var portal in _portalService.Portals)
-        {
-            if (portal.PageView?.BrowserControl?.CoreWebView2 is { } core)
-            {
-                try { await core.ExecuteScriptAsync(_shields.BuildProtectionScript()); }
-                catch { }
-            }
         }
     }
 
@@ -523,15 +511,14 @@ public sealed partial class MainWindow : Window
 
     // ---- Zoom, read aloud, bookmarks ---------------------------------
 
-    private async void SetZoom(double zoom)
+    private void SetZoom(double zoom)
     {
         if (ActiveBrowser is null)
         {
             return;
         }
 
-        _zoomFactor = Math.Clamp(zoom, MinZoom, MaxZoom);
-        await ActiveBrowser.SetZoomFactorAsync(_zoomFactor);
+        ApplyZoomAsync(Math.Clamp(zoom, MinZoom, MaxZoom));
     }
 
     private void ZoomInButton_Click(object sender, RoutedEventArgs e)
@@ -553,92 +540,6 @@ public sealed partial class MainWindow : Window
     }
 
     private void ZoomResetButton_Click(object sender, RoutedEventArgs e) => SetZoom(1.0);
-
-    private async void ScrollUpButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (ActiveBrowser?.CoreWebView2 is null)
-        {
-            return;
-        }
-
-        string script;
-        if (ActiveEngine.Kind == EngineKind.BitChute)
-        {
-            script = @"(function() {
-                var viewport = document.getElementById('viewport') || document.querySelector('[data-block] .os');
-                if (viewport) { viewport.scrollBy({ top: -450, behavior: 'smooth' }); }
-                else { window.scrollBy({ top: -450, behavior: 'smooth' }); }
-            })();";
-        }
-        else
-        {
-            script = @"window.scrollBy({ top: -450, behavior: 'smooth' });";
-        }
-        await ActiveBrowser.CoreWebView2.ExecuteScriptAsync(script);
-    }
-
-    private async void ScrollDownButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (ActiveBrowser?.CoreWebView2 is null)
-        {
-            return;
-        }
-
-        string script;
-        if (ActiveEngine.Kind == EngineKind.BitChute)
-        {
-            script = @"(function() {
-                var viewport = document.getElementById('viewport') || document.querySelector('[data-block] .os');
-                if (viewport) { viewport.scrollBy({ top: 450, behavior: 'smooth' }); }
-                else { window.scrollBy({ top: 450, behavior: 'smooth' }); }
-            })();";
-        }
-        else
-        {
-            script = @"window.scrollBy({ top: 450, behavior: 'smooth' });";
-        }
-        await ActiveBrowser.CoreWebView2.ExecuteScriptAsync(script);
-    }
-
-    private async void ReadAloudButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (ActiveBrowser?.CoreWebView2 is not { } core)
-        {
-            return;
-        }
-
-        if (_speech.IsSpeaking || _isReadingAloudLoading)
-        {
-            _speech.Stop();
-            _isReadingAloudLoading = false;
-            InAppToastService.Instance.Show("Reading Stopped", "Text-to-speech playback has been stopped.");
-            return;
-        }
-
-        _isReadingAloudLoading = true;
-        InAppToastService.Instance.Show("Training Loading", "Generating audio narration of this page...");
-
-        try
-        {
-            var text = core.Source != null && VoiceTrainingService.IsBitChute(core.Source, out var vid)
-                ? await VoiceTrainingService.Instance.GetReadableContentAsync(vid)
-                : await GetPageTextAsync();
-
-            if (string.IsNullOrWhiteSpace(text))
-            {
-                _isReadingAloudLoading = false;
-                InAppToastService.Instance.Show("Nothing to Read", "There is no readable text detected on this page.");
-                return;
-            }
-
-            _speech.Speak(text);
-        }
-        catch
-        {
-            _isReadingAloudLoading = false;
-            InAppToastService.Instance.Show("Playback Error", "Failed to generate audio narration for this page.");
-        }
-    }
 
     private void Speech_SpeakingChanged(bool speaking)
     {
@@ -697,7 +598,7 @@ public sealed partial class MainWindow : Window
 
             case "engine":
                 var engineId = GetString(root, "value");
-                if (engineId is not null && _engines.TrySelect(engineId))
+                if (engineId is not null && _engines.SetEngine(engineId))
                 {
                     PushStartPageState(core);
                 }
@@ -768,13 +669,13 @@ public sealed partial class MainWindow : Window
                 break;
 
             case "removeHost":
-                _trust.Untrust(GetString(root, "host") ?? "");
+                _trust.SetTrusted(GetString(root, "host") ?? "", false);
                 PushStartPageState(core);
                 break;
 
             case "checkNow":
                 PushStartPageNote(core, "Checking for updates...");
-                var newer = await UpdateService.CheckAsync();
+                var newer = await UpdateService.Current.CheckForUpdatesAsync();
                 PushStartPageNote(core, newer is null
                     ? $"You are on the newest version of Garnono ({UpdateService.CurrentVersion})."
                     : $"Version {newer.Version} is available - check the banner above.");
@@ -962,9 +863,14 @@ public sealed partial class MainWindow : Window
                 RenderPortalPills();
                 if (_focusRulerOn)
                 {
-                    _ = core.ExecuteScriptAsync(FocusRulerScript);
+                    _ = core.ExecuteScriptAsync(FocusRulerScript.Script);
                 }
                 PushStartPageState(core);
+                break;
+
+            default:
+                // hello, search, setEngine and the bookmark messages are answered by the other handler.
+                HandleStartPageMessage(kind, core, root);
                 break;
         }
     }
@@ -978,7 +884,15 @@ public sealed partial class MainWindow : Window
                 type = "state",
                 theme = ThemeManager.Current == AppThemeKind.DeepSapphire ? "dark" : "light",
                 engineId = _engines.CurrentId,
-                bookmarks = _bookmarks.GetAll()
+                bookmarks = _bookmarks.GetAll(),
+                engines = _engines.All,
+                trustedHosts = _trust.TrustedHosts,
+                portals = _portalService.Portals.Select(p => new { p.Id, p.Title, kind = p.Kind == PortalKind.Trusted ? "Trusted" : "Private", p.ColorHex }),
+                accounts = _vault.GetAll().Where(v => v.CardDetails == null).Select(v => new { v.Id, v.Title, v.Username, v.Url }),
+                cards = _vault.GetAll().Where(v => v.CardDetails != null).Select(v => new { v.Id, v.Title, v.CardDetails!.CardType, last4 = v.CardDetails.Number.Length >= 4 ? v.CardDetails.Number[^4..] : v.CardDetails.Number }),
+                shields = ShieldSettingsStore.Current,
+                focusRuler = _focusRulerOn,
+                version = UpdateService.CurrentVersion
             }, StartPageJsonOptions);
             core.PostWebMessageAsJson(state);
         }
@@ -986,6 +900,64 @@ public sealed partial class MainWindow : Window
         {
         }
     }
+
+    private static string? _startPageHtml;
+
+    /// <summary>
+    /// Shows the start page shipped in WebUI in the active portal. It is loaded as a string, so
+    /// its address is about:blank, which is how its messages are told apart from a website's.
+    /// </summary>
+    private void GoToStartPage()
+    {
+        if (ActiveBrowser?.CoreWebView2 is not { } core)
+        {
+            return;
+        }
+
+        try
+        {
+            _startPageHtml ??= File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "WebUI", "StartPage.html"));
+            core.NavigateToString(_startPageHtml);
+        }
+        catch (IOException)
+        {
+            ShowWarning("The start page could not be found. Please install Garnono again.");
+        }
+        AddressBox.Text = "";
+        UpdateTrustButton("");
+    }
+
+    /// <summary>From a web page to the start page, and from the start page back to that page.</summary>
+    private Task ToggleStartPageAsync()
+    {
+        if (ActiveBrowser?.CoreWebView2 is { } core && IsStartPage(core.Source) && core.CanGoBack)
+        {
+            _isHistoryNavigation = true;
+            core.GoBack();
+        }
+        else
+        {
+            GoToStartPage();
+        }
+        return Task.CompletedTask;
+    }
+
+    private static bool IsStartPage(string? source)
+        => string.IsNullOrEmpty(source) || source.Equals("about:blank", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>A plain http page (one the https upgrade could not reach) gets a warning.</summary>
+    private void CheckHttpsForSite()
+    {
+        if (Uri.TryCreate(ActiveBrowser?.CoreWebView2?.Source, UriKind.Absolute, out var uri) &&
+            uri.Scheme == Uri.UriSchemeHttp && !uri.IsLoopback)
+        {
+            ShowWarning("This page is not secure: others could read what you type here.");
+        }
+    }
+
+    /// <summary>A website name such as "example.org": letters, digits, dots and dashes, with a dot.</summary>
+    private static bool IsValidHostLike(string host)
+        => host.Contains('.') && Uri.CheckHostName(host) == UriHostNameType.Dns;
 
     private void PushStartPageNote(CoreWebView2 core, string text)
     {
@@ -1003,44 +975,6 @@ public sealed partial class MainWindow : Window
 
     private static int GetInt(JsonElement root, string name)
         => root.TryGetProperty(name, out var element) && element.TryGetInt32(out var value) ? value : -1;
-
-    private async void ReaderButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (ActiveBrowser is null || IsStartPageActive)
-        {
-            return;
-        }
-
-        if (_portalService.ActivePortal is not null)
-        {
-            _portalService.ActivePortal.PageView.IsHidden = true;
-        }
-
-        StartPage.Hidden = false;
-        try
-        {
-            var html = ActiveBrowser.CoreWebView2 is not null && VoiceTrainingService.IsBitChute(ActiveBrowser.CoreWebView2.Source, out var vid)
-                ? VoiceTrainingService.Instance.GetReaderHtml(vid, _engines.CurrentId, AddressBox.Text)
-                : await ReaderModeBuilder.BuildAsync(ActiveBrowser.CoreWebView2, AddressBox.Text, _engines.CurrentId);
-            StartPage.Render(html);
-        }
-        catch (Exception ex)
-        {
-            StartPage.Render(ReaderModeBuilder.BuildLoadFailed("Reader Mode", AddressBox.Text, ex.Message, _engines.CurrentId));
-        }
-    }
-
-    private async void FocusRulerButton_Click(object sender, RoutedEventArgs e)
-    {
-        _focusRulerOn = !_focusRulerOn;
-        FocusRuler.Visibility = _focusRulerOn ? Visibility.Visible : Visibility.Collapsed;
-        RenderPortalPills();
-
-        if (_focusRulerOn && ActiveBrowser?.CoreWebView2 is { } core)
-        {
-            await core.ExecuteScriptAsync(FocusRulerScript);
-        }
-    }
 
     private void AddBookmarkButton_Click(object sender, RoutedEventArgs e)
     {
@@ -1124,47 +1058,6 @@ public sealed partial class MainWindow : Window
         }
 
         return name;
-    }
-
-    private async void WindDownButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (_windDown.IsFinished || _windDown.Remaining > TimeSpan.Zero)
-        {
-            _windDown.Clear();
-            return;
-        }
-
-        var offOption = new RadioButton { Content = "Off", IsChecked = true };
-        var minuteOptions = new[] { 5, 10, 20, 30, 40, 50 }
-            .Select(m => new RadioButton { Content = $"{m} minutes", Tag = TimeSpan.FromMinutes(m) })
-            .ToList();
-        var panel = new StackPanel { Spacing = 6 };
-        panel.Children.Add(new TextBlock { Text = "A gentle light now, then a clearer reminder to rest:" });
-        panel.Children.Add(offOption);
-        foreach (var opt in minuteOptions)
-        {
-            panel.Children.Add(opt);
-        }
-
-        var dialog = new ContentDialog
-        {
-            Title = "Time to rest",
-            Content = panel,
-            PrimaryButtonText = "Start",
-            CloseButtonText = "Off",
-            XamlRoot = Content.XamlRoot
-        };
-        if (await dialog.ShowAsync() == ContentDialogResult.Primary &&
-            minuteOptions.FirstOrDefault(o => o.IsChecked == true)?.Tag is TimeSpan span)
-        {
-            _warmMode.Apply(false);
-            _windDown.Start(span);
-        }
-        else
-        {
-            _windDown.Clear();
-            _warmMode.Apply(false);
-        }
     }
 
     private void WindDown_Tick(TimeSpan remaining)

@@ -424,34 +424,6 @@ namespace FendeTro
             catch { }
         }
         #endregion
-        private async void OnBookmarksButtonClicked(object sender, RoutedEventArgs e)
-        {
-            // With no active page the dialog gets empty strings, not null, for the current address
-            // and title.
-            var currentUrl = ActiveBrowser?.CoreWebView2?.Source ?? "";
-            var currentTitle = _portalService.ActivePortal?.Title ?? "";
-            var page = new BookmarksPage(_bookmarks, currentUrl, currentTitle);
-            // In WinUI 3 desktop a ContentDialog must have XamlRoot set before ShowAsync or it
-            // fails to open.
-            var dialog = new ContentDialog
-            {
-                Title = "",
-                Content = page,
-                PrimaryButtonText = "Done",
-                DefaultButton = ContentDialogButton.Primary,
-                XamlRoot = RootLayout.XamlRoot
-            };
-            // Handlers are attached before ShowAsync. Hiding first means navigation happens with
-            // the dialog already closing.
-            page.BookmarkOpened += (_, url) =>
-            {
-                if (dialog != null) dialog.Hide();
-                NavigateTo(url);
-            };
-            // Every change is saved at once, so closing the dialog needs no separate save step.
-            page.BookmarksModified += (_, __) => SaveBookmarksQuietly();
-            await dialog.ShowAsync();
-        }
         /// <summary>
         /// Back and forward buttons are refreshed before any early return, so they stay correct
         /// even for pages that are not web pages.

@@ -186,13 +186,13 @@ namespace FendeTro
             {
                 // The dialog closes first and the fill task runs without being awaited.
                 dialog.Hide();
-                _ = FillSpecificCredentialAsync(entry, decryptedSecret);
+                FillPasswordAsync(entry, decryptedSecret);
             };
 
             vault.FillCardRequested += (card) =>
             {
                 dialog.Hide();
-                _ = FillCardInPageAsync(card);
+                FillCardAsync(card);
             };
 
             await dialog.ShowAsync();

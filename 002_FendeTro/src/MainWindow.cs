@@ -24,6 +24,15 @@ public sealed partial class MainWindow : Window
     private readonly BookmarkService _bookmarks = new();
     private readonly SearchEngineService _engines = new();
     private readonly PortalService _portalService = new();
+    private readonly BrowserDatabase _portals = new();
+    /// <summary>The page history is kept in the same browser database.</summary>
+    private BrowserDatabase _searchIndex => _portals;
+    /// <summary>The shield service also holds the block list the Shields dialog counts.</summary>
+    private ShieldService _shieldList => _shields;
+    /// <summary>One vault for sign-ins (and the cards the start page saves), opened at start.</summary>
+    private PasswordVaultService _vault = null!;
+    private PasswordVaultService _credStore => _vault;
+    private CardVaultService _cardStore = null!;
 
     private bool _readerOn;
     private bool _focusRulerOn;
@@ -149,6 +158,9 @@ public sealed partial class MainWindow : Window
         await _trust.LoadAsync();
         await _bookmarks.LoadAsync();
         await _engines.LoadAsync();
+        _vault = (await PasswordVaultService.CreateAsync())!;
+        _cardStore = (await CardVaultService.CreateAsync())!;
+        _portals.Vault = _vault;
 
         // These handlers are attached before the first portal is created, so its creation is seen.
         _portalService.ActivePortalChanged += PortalService_ActivePortalChanged;

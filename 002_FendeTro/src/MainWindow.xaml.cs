@@ -18,133 +18,6 @@ namespace FendeTro;
 
 public sealed partial class MainWindow : Window
 {
-    private void RenderPortalPills()
-    {
-        // Pills are rebuilt from scratch on every call. Handlers on the old pills go away with
-        // them.
-        PortalPillsStack.Children.Clear();
-        foreach (var portal in _portalService.Portals)
-        {
-            bool isActive = (portal == _portalService.ActivePortal);
-            bool isTrusted = (portal.Kind == PortalKind.Trusted);
-
-            var pill = new Border
-            {
-                CornerRadius = new CornerRadius(8),
-                BorderThickness = new Thickness(isActive ? 1.5 : 1.0),
-                BorderBrush = isTrusted
-                    ? new SolidColorBrush(ColorHelper.FromArgb(isActive ? (byte)255 : (byte)120, 229, 169, 60)) // #E5A93C Amber
-                    : new SolidColorBrush(ColorHelper.FromArgb(isActive ? (byte)255 : (byte)120, 61, 107, 142)), // #3D6B8E Steel Blue
-                Background = isActive
-                    ? (isTrusted
-                        ? new SolidColorBrush(ColorHelper.FromArgb(40, 229, 169, 60))
-                        : new SolidColorBrush(ColorHelper.FromArgb(40, 61, 107, 142)))
-                    : new SolidColorBrush(ColorHelper.FromArgb(15, 255, 255, 255)),
-                Padding = new Thickness(8, 4, 6, 4),
-                Margin = new Thickness(0, 0, 4, 0)
-            };
-
-            var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-            
-            var dot = new Microsoft.UI.Xaml.Shapes.Ellipse
-            {
-                Width = 8,
-                Height = 8,
-                Fill = isTrusted ? new SolidColorBrush(ColorHelper.FromArgb(255, 229, 169, 60)) : new SolidColorBrush(ColorHelper.FromArgb(255, 61, 107, 142)),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            stack.Children.Add(dot);
-
-            // Smart Title Resolution & Default "Safe Harbor" display logic
-            var titleText = new TextBlock
-            {
-                Text = string.IsNullOrWhiteSpace(portal.Title) ? "Safe Harbor" : portal.Title,
-                MaxWidth = 110,
-                TextTrimming = TextTrimming.CharacterEllipsis,
-                FontSize = 13,
-                FontWeight = isActive ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal,
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            stack.Children.Add(titleText);
-
-            // Clickable Inline Kind / Security Badge in the Pill
-            var kindBadgeBtn = new Button
-            {
-                Content = isTrusted ? "⭐ Trusted" : "🛡\uFE0F Private",
-                FontSize = 10.5,
-                FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-                Padding = new Thickness(6, 1, 6, 1),
-                Height = 22,
-                CornerRadius = new CornerRadius(4),
-                Background = isTrusted
-                    ? new SolidColorBrush(ColorHelper.FromArgb(60, 229, 169, 60))
-                    : new SolidColorBrush(ColorHelper.FromArgb(60, 61, 107, 142)),
-                Foreground = isTrusted
-                    ? new SolidColorBrush(ColorHelper.FromArgb(255, 229, 169, 60))
-                    : new SolidColorBrush(ColorHelper.FromArgb(255, 120, 180, 230)),
-                BorderThickness = new Thickness(0),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-            ToolTipService.SetToolTip(kindBadgeBtn, isTrusted 
-                ? "Trusted Portal: Cookies preserved. Click to switch to Private (Auto-clean)." 
-                : "Private Portal: Auto-clean on close. Click to switch to Trusted (Keep cookies).");
-
-            // isTrusted is the value captured when this pill was built. Each toggle rebuilds all
-            // pills, so the next click sees the new kind.
-            kindBadgeBtn.Click += (s, e) =>
-            {
-                // Toggle Kind (Private <-> Trusted)
-                portal.Kind = isTrusted ? PortalKind.Private : PortalKind.Trusted;
-                RenderPortalPills();
-                ShowWarning($"Security Level changed to {portal.Kind} for {portal.Title}.");
-            };
-            stack.Children.Add(kindBadgeBtn);
-
-            // Close [x] button inside the pill
-            var closeBtn = new Button
-            {
-                Content = "\uE711",
-                FontFamily = new FontFamily("Segoe MDL2 Assets"),
-                FontSize = 10,
-                Width = 20,
-                Height = 20,
-                Padding = new Thickness(0),
-                Margin = new Thickness(2, 0, 0, 0),
-                Background = new SolidColorBrush(Colors.Transparent),
-                BorderThickness = new Thickness(0)
-            };
-            ToolTipService.SetToolTip(closeBtn, "Close this Portal");
-            closeBtn.Click += (s, e) =>
-            {
-                // ClosePortal reports whether the start page should be shown after the close.
-                var homeRequested = _portalService.ClosePortal(portal);
-                if (homeRequested)
-                {
-                    GoToStartPage();
-                }
-            };
-            stack.Children.Add(closeBtn);
-
-            pill.Child = stack;
-            pill.Tapped += async (s, e) =>
-            {
-                // With the checkpoint setting on, tapping a Private pill does not switch to it.
-                // The pills are re-rendered and a warning is shown instead.
-                bool checkpointOpen = SettingsService.Settings.IdentityCheckpoint;
-                if (checkpointOpen && portal.Kind == PortalKind.Private)
-                {
-                    ShowWarning("Identity Checkpoint: Set Private Portal to Public before switching.");
-                    RenderPortalPills();
-                    return;
-                }
-                await _portalService.SwitchPortalAsync(portal);
-            };
-
-            PortalPillsStack.Children.Add(pill);
-        }
-        // Five is the portal limit, also checked in the new-portal and link handlers.
-        NewPortalButton.IsEnabled = _portalService.Portals.Count < 5;
-    }
 
     private void PortalService_ActivePortalChanged(object? sender, PortalItem? activePortal)
     {
@@ -240,8 +113,7 @@ public sealed partial class MainWindow : Window
         {
             // The registered script covers documents created later. The ExecuteScriptAsync call
             // below switches the ruler on for the page that is already loaded.
-            var scriptInfo = await core.AddScriptToExecuteOnDocumentCreatedAsync(FocusRulerScript.Script);
-            _focusRulerScriptIds[core] = scriptInfo.ScriptId;
+            _focusRulerScriptIds[core] = await core.AddScriptToExecuteOnDocumentCreatedAsync(FocusRulerScript.Script);
             await core.ExecuteScriptAsync(FocusRulerScript.ToggleScript(true));
         }
         catch { }
@@ -283,6 +155,7 @@ public sealed partial class MainWindow : Window
             if (portal == _portalService.ActivePortal)
             {
                 Core_NavigationCompleted(core, args);
+                OnNavigationCompleted(core, args);
             }
         }
     }

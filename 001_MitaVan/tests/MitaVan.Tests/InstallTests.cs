@@ -11,6 +11,7 @@ namespace MitaVan.Tests;
 public class InstallTests
 {
     private static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+    private static readonly string Local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
     static InstallTests()
     {
@@ -22,19 +23,20 @@ public class InstallTests
     [Fact]
     public void InstallClickInstallsTheBrowserAndRegistersItsUninstaller()
     {
-        var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        Assert.StartsWith(Home, local);
-        var target = Path.Combine(local, "Programs", "FendeTro");
-        File.Delete(Path.Combine(local, "Programs"));
+        Assert.StartsWith(Home, Local);
+        var target = Path.Combine(Local, "Programs", "FendeTro");
+        File.Delete(Path.Combine(Local, "Programs"));
         Directory.CreateDirectory(target);
         File.WriteAllText(Path.Combine(target, "stale.txt"), "old install");
 
-        var form = new SetupForm();
-        var install = form.Controls.OfType<Button>().Single();
-        form.Shown += (s, e) => install.PerformClick();
-        Application.Run(form);
+        // Mono cannot start the installed Windows exe, so the last step reports that in a
+        // message box; everything the install promises is in place before it.
+        RunInstall(out _, out _, out _);
 
         Assert.False(File.Exists(Path.Combine(target, "stale.txt")));
+        // The embedded package is the browser this repository builds.
+        Assert.True(File.Exists(Path.Combine(target, "FendeTro.exe")));
+        Assert.True(File.Exists(Path.Combine(target, "Assets", "app.ico")));
         var script = File.ReadAllText(Path.Combine(target, "uninstall.cmd"));
         Assert.Contains("rd /s /q \"" + target + "\"", script);
         Assert.Contains("Garnono Browser.lnk", script);
@@ -52,35 +54,45 @@ public class InstallTests
     public void FailedInstallReportsTheErrorAndEnablesInstallAgain()
     {
         // A file where the Programs folder belongs makes creating the install folder throw.
-        var programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs");
+        var programs = Path.Combine(Local, "Programs");
         if (Directory.Exists(programs)) Directory.Delete(programs, true);
-        Directory.CreateDirectory(Path.GetDirectoryName(programs)!);
+        Directory.CreateDirectory(Local);
         File.WriteAllText(programs, "in the way");
 
-        var form = new SetupForm();
-        var install = form.Controls.OfType<Button>().Single();
-        var status = form.Controls.OfType<Label>().Single(l => l.Text == "Ready to install.");
-        var messageBoxes = 0;
-        var ticks = 0;
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (s, e) =>
-        {
-            // The error message box is the only other window; closing it answers its OK.
-            foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
-            {
-                messageBoxes++;
-                other.Close();
-            }
-            // Twenty seconds at most, so a broken error path fails the asserts below instead of hanging.
-            if (install.Enabled || ++ticks > 200) form.Close();
-        };
-        form.Shown += (s, e) => { install.PerformClick(); timer.Start(); };
-        Application.Run(form);
-        timer.Dispose();
+        RunInstall(out var messageBoxes, out var install, out var status);
         File.Delete(programs);
 
         Assert.Equal(1, messageBoxes);
         Assert.True(install.Enabled);
         Assert.Equal("Installation encountered an error.", status.Text);
+        Assert.False(Directory.Exists(Path.Combine(programs, "FendeTro")));
+    }
+
+    /// <summary>
+    /// Shows the setup window as Program does, clicks Install, answers any message box, and
+    /// closes the window once the install has ended (or after twenty seconds at most).
+    /// </summary>
+    private static void RunInstall(out int messageBoxes, out Button install, out Label status)
+    {
+        var form = new SetupForm();
+        var button = form.Controls.OfType<Button>().Single();
+        status = form.Controls.OfType<Label>().Single(l => l.Text == "Ready to install.");
+        var boxes = 0;
+        var ticks = 0;
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (var other in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList())
+            {
+                boxes++;
+                other.Close();
+            }
+            if (button.Enabled || ++ticks > 200) form.Close();
+        };
+        form.Shown += (s, e) => { button.PerformClick(); timer.Start(); };
+        Application.Run(form);
+        timer.Dispose();
+        messageBoxes = boxes;
+        install = button;
     }
 }

@@ -6,4 +6,6 @@ public sealed class Bookmark
     public string Name { get; set; } = "";
     public string Url { get; set; } = "";
     public string FaviconUrl { get; set; } = "";
+    /// <summary>The named portal the bookmark belongs to, if any.</summary>
+    public string Instance { get; set; } = "";
 }

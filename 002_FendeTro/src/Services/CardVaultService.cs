@@ -28,7 +28,12 @@ namespace FendeTro.Services
 
         private CardVaultService(CryptoService crypto) => _crypto = crypto;
 
-        public static async Task<CardVaultService?> CreateAsync()
+        private static Task<CardVaultService?>? _shared;
+
+        /// <summary>One card safe for the whole browser, so a safe opened in one place is open everywhere.</summary>
+        public static Task<CardVaultService?> CreateAsync() => _shared ??= CreateSharedAsync();
+
+        private static async Task<CardVaultService?> CreateSharedAsync()
         {
             var crypto = await CryptoService.CreateAsync();
             // When the key cannot be created or unwrapped, no service is built and the caller gets
@@ -38,6 +43,11 @@ namespace FendeTro.Services
 
         /// <summary>Cards that can be filled right now (empty until unlocked).</summary>
         public IReadOnlyList<CardDetails> UnlockedCards => _unlocked;
+
+        public IReadOnlyList<CardDetails> List() => UnlockedCards;
+
+        /// <summary>An unlocked card already carries all its details.</summary>
+        public CardDetails GetFull(CardDetails card) => card;
 
         /// <summary>
         /// Asks Windows Hello for face or fingerprint, then loads the saved
@@ -201,7 +211,7 @@ namespace FendeTro.Services
         }
 
         /// <summary>True when Windows Hello passes. Otherwise a friendly reason.</summary>
-        private static async Task<(bool Ok, string Message)> CheckHelloAsync(string askText)
+        internal static async Task<(bool Ok, string Message)> CheckHelloAsync(string askText)
         {
             try
             {
@@ -256,7 +266,7 @@ namespace FendeTro.Services
             => new string((raw ?? "").Where(char.IsAsciiDigit).ToArray());
 
         /// <summary>The Luhn check every real card number passes.</summary>
-        private static bool PassesCardCheck(string digits)
+        internal static bool PassesCardCheck(string digits)
         {
             var sum = 0;
             var doubleIt = false;

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Windows.Storage.Streams;
+using Buffer = System.Buffer;
 
 namespace FendeTro.Services
 {

@@ -130,7 +130,7 @@ namespace FendeTro.Services
         /// <summary>
         /// Owns one database handle. Always used in a using block so the handle is closed.
         /// </summary>
-        private sealed class Connection : IDisposable
+        internal sealed class Connection : IDisposable
         {
             private IntPtr _handle;
 
@@ -200,7 +200,7 @@ namespace FendeTro.Services
         /// <summary>
         /// Valid only while its statement is live, so only inside the readRow callback.
         /// </summary>
-        private sealed class RowReader
+        internal sealed class RowReader
         {
             private readonly IntPtr _statement;
             public RowReader(IntPtr statement) { _statement = statement; }

@@ -32,7 +32,15 @@ namespace FendeTro.Services
         /// Returns null when CryptoService cannot be created, so a vault never exists without
         /// encryption. Saved entries are loaded before the service is returned.
         /// </summary>
-        public static async Task<PasswordVaultService?> CreateAsync()
+        private static Task<PasswordVaultService?>? _shared;
+
+        /// <summary>
+        /// Every caller gets the same vault, so MainWindow, the vault page and the start page
+        /// all see one list of entries.
+        /// </summary>
+        public static Task<PasswordVaultService?> CreateAsync() => _shared ??= CreateSharedAsync();
+
+        private static async Task<PasswordVaultService?> CreateSharedAsync()
         {
             var crypto = await CryptoService.CreateAsync();
             if (crypto == null) return null;
@@ -95,6 +103,54 @@ namespace FendeTro.Services
 
         public string GetPassword(Models.CredentialEntry entry) => _crypto.Decrypt(entry.EncryptedPassword);
 
+        /// <summary>The entry's password in clear, or "" when it cannot be read.</summary>
+        public string Revealed(Models.CredentialEntry entry) => GetPassword(entry) ?? "";
+
+        /// <summary>
+        /// Locked, the vault offers no sign-in for filling. It is opened by the Windows Hello
+        /// check of the vault window and locked again by Panic.
+        /// </summary>
+        public bool IsUnlocked { get; private set; }
+
+        public void Unlock() => IsUnlocked = true;
+
+        public void Lock() => IsUnlocked = false;
+
+        /// <summary>
+        /// Adds an entry made elsewhere (the start page): its Password and CardDetails are
+        /// encrypted for the file and the clear password is dropped from the entry.
+        /// </summary>
+        public void Save(Models.CredentialEntry entry)
+        {
+            entry.Id = _nextId++;
+            entry.SiteUrl = BookmarkService.NormalizeUrl(entry.SiteUrl) ?? entry.SiteUrl.Trim();
+            entry.SiteName = FriendlySiteName(entry.SiteName, entry.SiteUrl);
+            entry.EncryptedPassword = _crypto.Encrypt(entry.Password);
+            entry.Password = "";
+            if (entry.CardDetails != null)
+                entry.EncryptedCard = _crypto.Encrypt(JsonSerializer.Serialize(entry.CardDetails));
+            _entries.Add(entry);
+            _ = SaveAsync();
+        }
+
+        public bool Remove(string id) => int.TryParse(id, out var number) && Remove(number);
+
+        /// <summary>
+        /// The sign-ins saved for this page's site (the same host, a "www." form of it, or a
+        /// host under it); none while the vault is locked.
+        /// </summary>
+        public List<Models.CredentialEntry> FindForUrl(Uri page)
+        {
+            if (!IsUnlocked) return new List<Models.CredentialEntry>();
+            static string Bare(string host) => host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host[4..] : host;
+            var pageHost = Bare(page.Host);
+            return _entries.Where(e => e.CardDetails == null &&
+                    Uri.TryCreate(e.SiteUrl, UriKind.Absolute, out var saved) &&
+                    (string.Equals(Bare(saved.Host), pageHost, StringComparison.OrdinalIgnoreCase) ||
+                     pageHost.EndsWith("." + Bare(saved.Host), StringComparison.OrdinalIgnoreCase)))
+                .ToList();
+        }
+
         // JavaScript that fills a login form: first visible username-ish field and
         // the first visible password field. Uses the native value setter so React/
         // Vue controlled inputs update correctly. Values are JSON-escaped first.
@@ -133,6 +189,8 @@ namespace FendeTro.Services
                 // leaves the list empty rather than half-filled.
                 var data = JsonSerializer.Deserialize<VaultData>(json);
                 if (data?.Entries != null) _entries.AddRange(data.Entries);
+                foreach (var entry in _entries.Where(e => e.EncryptedCard.Length > 0))
+                    entry.CardDetails = JsonSerializer.Deserialize<Models.CardDetails>(_crypto.Decrypt(entry.EncryptedCard) ?? "null");
                 // A file with no NextId gives 0, which keeps the starting value of 1.
                 _nextId = Math.Max(_nextId, data?.NextId ?? 0);
             }

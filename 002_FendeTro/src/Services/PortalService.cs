@@ -54,10 +54,6 @@ public sealed class PortalService
 
         // The "N" format is 32 hex digits without dashes, so the id is 8 hex characters.
         var id = Guid.NewGuid().ToString("N")[..8];
-        
-        // Every portal gets this same folder under LocalApplicationData.
-        string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FendeTro", "UserEnvironment");
-        Directory.CreateDirectory(userDataFolder);
 
         var portal = new PortalItem
         {
@@ -65,8 +61,25 @@ public sealed class PortalService
             Title = string.IsNullOrWhiteSpace(initialUrl) ? "Safe Harbor" : "New Portal",
             Url = initialUrl,
             Kind = kind,
-            UserDataFolder = userDataFolder
         };
+        return await OpenPortalAsync(portal);
+    }
+
+    /// <summary>
+    /// Gives a portal item (a new one, or a named portal from the start page) its page view and
+    /// makes it the active portal. At the cap the active portal is returned instead.
+    /// </summary>
+    public async Task<PortalItem> OpenPortalAsync(PortalItem portal)
+    {
+        if (Portals.Count >= MaxPortals)
+        {
+            return ActivePortal ?? Portals[0];
+        }
+
+        // Every portal gets this same folder under LocalApplicationData.
+        string userDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FendeTro", "UserEnvironment");
+        Directory.CreateDirectory(userDataFolder);
+        portal.UserDataFolder = userDataFolder;
 
         var page = new WebView2Page();
         portal.PageView = page;
@@ -175,7 +188,19 @@ public sealed class PortalService
         return privatePortals.Count;
     }
 
-    public void TogglePortalKind(PortalItem portal)
+    /// <summary>Clears cookies, cache, history and stored site data from every open portal's profile.</summary>
+    public async Task WipeProfileDataAsync()
+    {
+        foreach (var portal in Portals.ToList())
+        {
+            var core = portal.PageView?.BrowserControl?.CoreWebView2;
+            if (core == null) continue;
+            try { await core.Profile.ClearBrowsingDataAsync(); }
+            catch { }
+        }
+    }
+
+        public void TogglePortalKind(PortalItem portal)
     {
         portal.Kind = portal.Kind == PortalKind.Public ? PortalKind.Private : PortalKind.Public;
         PortalsChanged?.Invoke(this, EventArgs.Empty);

@@ -25,6 +25,11 @@ public sealed class SearchEngineService
         new("google",     "Google",     "https://www.google.com/search?q={0}"),
     };
 
+    private readonly List<EngineInfo> _custom = new();
+
+    /// <summary>The built-in engines, then the ones the person added.</summary>
+    public IReadOnlyList<EngineInfo> All => Engines.Concat(_custom).ToList();
+
     private const string FileName = "search-engine.json";
     private const string DefaultId = "duckduckgo";
 
@@ -53,6 +58,7 @@ public sealed class SearchEngineService
             StorageFile file = await folder.GetFileAsync(FileName);
             string json = await FileIO.ReadTextAsync(file);
             SavedChoice? saved = JsonSerializer.Deserialize<SavedChoice>(json);
+            foreach (var custom in saved?.Custom ?? new()) AddCustom(custom, save: false);
             EngineInfo? engine = Find(saved?.Engine);
             // Stores the list's own id rather than the saved text, so a saved "Bing" becomes
             // "bing".
@@ -73,18 +79,59 @@ public sealed class SearchEngineService
         return true;
     }
 
-    private static EngineInfo? Find(string? id)
+    /// <summary>False when an engine with the same id or address is already there.</summary>
+    public bool AddCustom(EngineInfo engine) => AddCustom(engine, save: true);
+
+    private bool AddCustom(EngineInfo engine, bool save)
+    {
+        if (All.Any(e => string.Equals(e.Id, engine.Id, StringComparison.OrdinalIgnoreCase) ||
+                         string.Equals(e.SearchTemplate, engine.SearchTemplate, StringComparison.OrdinalIgnoreCase)))
+        {
+            return false;
+        }
+        _custom.Add(engine);
+        if (save) _ = SaveAsync();
+        return true;
+    }
+
+    /// <summary>
+    /// Removes an added engine; the built-in ones stay. Removing the chosen engine goes back to
+    /// the default.
+    /// </summary>
+    public bool Remove(string id)
+    {
+        if (_custom.RemoveAll(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase)) == 0) return false;
+        if (Find(CurrentId) == null) CurrentId = DefaultId;
+        _ = SaveAsync();
+        return true;
+    }
+
+    /// <summary>Back to the default engine with no added ones, and the saved choice deleted.</summary>
+    public async Task WipePermanentAsync()
+    {
+        _custom.Clear();
+        CurrentId = DefaultId;
+        try
+        {
+            StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(AppDataHelper.LocalFolderPath);
+            var item = await folder.TryGetItemAsync(FileName);
+            if (item != null) await item.DeleteAsync();
+        }
+        catch { }
+    }
+
+    private EngineInfo? Find(string? id)
     {
         if (string.IsNullOrEmpty(id)) return null;
         // Comparison ignores case. A null or empty id matches nothing.
-        return Engines.FirstOrDefault(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase));
+        return All.FirstOrDefault(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase));
     }
 
     private async Task SaveAsync()
     {
         try
         {
-            var data = new SavedChoice { Engine = CurrentId };
+            var data = new SavedChoice { Engine = CurrentId, Custom = _custom };
             string json = JsonSerializer.Serialize(data);
             StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(AppDataHelper.LocalFolderPath);
             StorageFile file = await folder.CreateFileAsync(FileName, CreationCollisionOption.ReplaceExisting);
@@ -93,5 +140,26 @@ public sealed class SearchEngineService
         catch { }
     }
 
-    private sealed class SavedChoice { public string Engine { get; set; } = ""; }
+    private sealed class SavedChoice { public string Engine { get; set; } = ""; public List<EngineInfo> Custom { get; set; } = new(); }
+}
+
+/// <summary>Makes a search engine from the address a person gives for it.</summary>
+public static class SearchEngine
+{
+    /// <summary>
+    /// An https or http address with {0} or %s where the search words go, for example
+    /// "https://search.example/?q=%s". Its host names the engine. Anything else gives null.
+    /// </summary>
+    public static SearchEngineService.EngineInfo? TryFromId(string value)
+    {
+        var template = (value ?? "").Trim().Replace("%s", "{0}");
+        if (!template.Contains("{0}") ||
+            !Uri.TryCreate(template.Replace("{0}", "x"), UriKind.Absolute, out var uri) ||
+            (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) ||
+            template.Replace("{0}", "").IndexOfAny(new[] { '{', '}' }) >= 0)
+        {
+            return null;
+        }
+        return new SearchEngineService.EngineInfo(uri.Host.ToLowerInvariant(), uri.Host, template);
+    }
 }

@@ -52,6 +52,84 @@ public sealed class ShieldService
             }
         }
         catch { }
+        await RefreshAsync();
+    }
+
+    public IReadOnlyCollection<string> BlockedHosts => _blockedHosts;
+
+    private static string CachePath => Path.Combine(AppDataHelper.LocalFolderPath, "blocklist-cache.txt");
+
+    /// <summary>
+    /// Adds the hosts of the block list at ShieldSettings.BlockListUrl. The downloaded copy is
+    /// kept, and fetched again once it is older than RefreshIntervalDays (never while that is
+    /// negative) or was made for another address. Without a connection the kept copy is used.
+    /// </summary>
+    public async Task RefreshAsync()
+    {
+        var settings = ShieldSettingsStore.Current;
+        var url = (settings.BlockListUrl ?? "").Trim();
+        if (url.Length == 0) return;
+
+        string? kept = File.Exists(CachePath) ? await File.ReadAllTextAsync(CachePath) : null;
+        var header = "# " + url + "\n";
+        if (kept != null && !kept.StartsWith(header, StringComparison.Ordinal)) kept = null;
+        var age = DateTime.UtcNow - File.GetLastWriteTimeUtc(CachePath);
+        if (kept == null || (settings.RefreshIntervalDays >= 0 && age >= TimeSpan.FromDays(settings.RefreshIntervalDays)))
+        {
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                kept = header + await http.GetStringAsync(url);
+                await File.WriteAllTextAsync(CachePath, kept);
+            }
+            catch { }
+        }
+        if (kept != null) AddList(kept);
+    }
+
+    /// <summary>
+    /// Reads a block list: the JSON form of the built-in list, or one entry a line as a plain
+    /// host, a hosts-file line ("0.0.0.0 host") or an adblock host rule ("||host^").
+    /// </summary>
+    public void AddList(string text)
+    {
+        var hosts = new List<string>();
+        if (text.TrimStart().StartsWith('{'))
+        {
+            using var doc = JsonDocument.Parse(text);
+            if (doc.RootElement.TryGetProperty("hosts", out var list))
+                hosts.AddRange(list.EnumerateArray().Select(h => h.GetString() ?? ""));
+        }
+        else
+        {
+            foreach (var raw in text.Split('\n'))
+            {
+                var line = raw.Trim();
+                if (line.Length == 0 || line[0] is '#' or '!' or '[') continue;
+                var parts = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                var host = parts.Length > 1 ? parts[1] : parts[0];
+                if (host.StartsWith("||", StringComparison.Ordinal)) host = host[2..].TrimEnd('^');
+                hosts.Add(host);
+            }
+        }
+        foreach (var host in hosts.Select(h => h.Trim().ToLowerInvariant()))
+        {
+            if (host.Contains('.') && !host.Contains('/') && !_blockedHosts.Contains(host)) _blockedHosts.Add(host);
+        }
+    }
+
+    /// <summary>
+    /// True when a request goes to another site than the page's own, compared by the last two
+    /// labels of each host, so "cdn.news.example" and "www.news.example" are one site.
+    /// </summary>
+    public static bool IsThirdParty(Uri request, Uri page)
+    {
+        static string Site(string host)
+        {
+            var labels = host.ToLowerInvariant().Split('.');
+            return labels.Length <= 2 ? host.ToLowerInvariant() : string.Join('.', labels[^2..]);
+        }
+        return !string.Equals(Site(request.Host), Site(page.Host), StringComparison.Ordinal);
     }
 
     public bool ShouldBlock(Uri uri, CoreWebView2WebResourceContext context)

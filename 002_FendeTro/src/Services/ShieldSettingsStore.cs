@@ -15,6 +15,12 @@ public sealed class ShieldSettings
     public bool SafeForms { get; set; } = true;
     public bool HideScrollbar { get; set; } = false;
     public SecureDnsMode SecureDns { get; set; } = SecureDnsMode.Quad9;
+    public bool BlockThirdPartyCookies { get; set; } = true;
+    public bool ResistFingerprinting { get; set; } = true;
+    /// <summary>An extra block list to download; blank means the built-in list only.</summary>
+    public string BlockListUrl { get; set; } = "";
+    /// <summary>Days between downloads of BlockListUrl; 0 downloads at every start, -1 never again.</summary>
+    public int RefreshIntervalDays { get; set; } = 7;
 }
 
 /// <summary>
@@ -48,9 +54,20 @@ public static class ShieldSettingsStore
                 Current.SafeForms = loaded.SafeForms;
                 Current.HideScrollbar = loaded.HideScrollbar;
                 Current.SecureDns = loaded.SecureDns;
+                Current.BlockThirdPartyCookies = loaded.BlockThirdPartyCookies;
+                Current.ResistFingerprinting = loaded.ResistFingerprinting;
+                Current.BlockListUrl = loaded.BlockListUrl ?? "";
+                Current.RefreshIntervalDays = loaded.RefreshIntervalDays;
             }
         }
         catch { }
+    }
+
+    /// <summary>Changes <see cref="Current"/>, then notifies and saves as SaveAndNotify does.</summary>
+    public static void Update(Action<ShieldSettings> change)
+    {
+        change(Current);
+        SaveAndNotify();
     }
 
     /// <summary>Notify listeners and persist <see cref="Current"/>.</summary>

@@ -91,6 +91,17 @@ public sealed class TrustTracker
         _ = SaveAsync();
     }
 
+    /// <summary>Trusted and visited sites are all forgotten, and the saved file deleted.</summary>
+    public void WipePermanent()
+    {
+        _visited.Clear();
+        _trusted.Clear();
+        try { File.Delete(Path.Combine(AppDataHelper.LocalFolderPath, FileName)); } catch { }
+    }
+
+    /// <summary>The hosts the person has trusted, for the start page.</summary>
+    public IReadOnlyCollection<string> TrustedHosts => _trusted;
+
     private async Task SaveAsync()
     {
         try

@@ -18,6 +18,10 @@ public sealed class UpdateService
     /// </summary>
     public const string UpdateManifestUrl = "https://updates.example/updates/version.json";
 
+    /// <summary>The version of this running browser, as the update check compares it.</summary>
+    public static string CurrentVersion =>
+        (System.Reflection.Assembly.GetExecutingAssembly().GetName().Version ?? new Version(1, 0, 0)).ToString(3);
+
     /// <summary>
     /// Raised when a new version is available.
     /// </summary>

@@ -48,10 +48,10 @@ public sealed partial class ShieldPanelPage : Page
 
         bool hasKey = GeminiKeyStore.HasKey;
         var current = SpeechService.CurrentPreset;
-        // Without a key only presets up to Deep in enum order are listed, so the free tiers must
+        // Without a key only presets up to Story in enum order are listed, so the free tiers must
         // stay first in VoicePreset. The handler below filters the same way.
         var available = Enum.GetValues<VoicePreset>()
-            .Where(p => hasKey || p <= VoicePreset.Deep)
+            .Where(p => hasKey || p <= VoicePreset.Story)
             .ToList();
 
         foreach (var p in available)
@@ -124,7 +124,7 @@ public sealed partial class ShieldPanelPage : Page
         // built, so the locked tiers can never be picked by index.
         bool hasKey = GeminiKeyStore.HasKey;
         var presets = Enum.GetValues<VoicePreset>()
-            .Where(p => hasKey || p <= VoicePreset.Deep)
+            .Where(p => hasKey || p <= VoicePreset.Story)
             .ToList();
         if (VoicePresetBox.SelectedIndex < presets.Count)
             SpeechService.CurrentPreset = presets[VoicePresetBox.SelectedIndex];

@@ -1,0 +1,3 @@
+namespace FendeTro.Models;
+
+public enum TrustBadgeLevel { NewSite, Visited, Trusted }
