@@ -216,6 +216,27 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// With "Block third-party cookies" on, requests a page makes to other sites go without the
+    /// person's cookies for those sites.
+    /// </summary>
+    private void Core_StripThirdPartyCookies(CoreWebView2 sender, CoreWebView2WebResourceRequestedEventArgs args)
+    {
+        if (!ShieldSettingsStore.Current.BlockThirdPartyCookies ||
+            args.ResourceContext == CoreWebView2WebResourceContext.Document)
+        {
+            return;
+        }
+
+        if (Uri.TryCreate(args.Request.Uri, UriKind.Absolute, out var request) &&
+            Uri.TryCreate(sender.Source, UriKind.Absolute, out var page) &&
+            (page.Scheme == Uri.UriSchemeHttps || page.Scheme == Uri.UriSchemeHttp) &&
+            ShieldService.IsThirdParty(request, page))
+        {
+            args.Request.Headers.RemoveHeader("Cookie");
+        }
+    }
+
     private async void ShieldsButton_Click(object sender, RoutedEventArgs e)
     {
         var panel = new StackPanel { Spacing = 10 };
@@ -561,7 +582,8 @@ public sealed partial class MainWindow : Window
 
             var kind = typeElement.GetString() ?? "";
 
-            if (kind == "focusRuler")
+            // The ruler's position carries y; the start page's toggle of the same name does not.
+            if (kind == "focusRuler" && root.TryGetProperty("y", out _))
             {
                 if (_focusRulerOn && root.TryGetProperty("y", out var yElement) && yElement.TryGetDouble(out var y))
                 {
@@ -810,6 +832,7 @@ public sealed partial class MainWindow : Window
                         if (settingsEl.TryGetProperty("blockListUrl", out var v4)) s.BlockListUrl = v4.GetString() ?? "";
                         if (settingsEl.TryGetProperty("refreshIntervalDays", out var v5)) s.RefreshIntervalDays = v5.GetInt32();
                     });
+                    _ = _shieldList.RefreshAsync();
                     PushStartPageNote(core, "Privacy shields updated.");
                     PushStartPageState(core);
                 }

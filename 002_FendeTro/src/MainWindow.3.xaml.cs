@@ -377,6 +377,7 @@ namespace FendeTro
                 (ShieldSettingsStore.Current.BlockPopups, ShieldNagsBlockerScript),
                 (ShieldSettingsStore.Current.TruthLens, ShieldTruthLensScript),
                 (ShieldSettingsStore.Current.SafeForms, ShieldSafeFormFillScript),
+                (ShieldSettingsStore.Current.ResistFingerprinting, ShieldAssets.FingerprintShieldScript),
             };
             foreach (var portal in _portalService.Portals)
             {

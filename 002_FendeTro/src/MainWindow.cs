@@ -25,6 +25,7 @@ public sealed partial class MainWindow : Window
     private readonly SearchEngineService _engines = new();
     private readonly PortalService _portalService = new();
     private readonly BrowserDatabase _portals = new();
+    private readonly HashSet<PortalItem> _hookedPortals = new();
     /// <summary>The page history is kept in the same browser database.</summary>
     private BrowserDatabase _searchIndex => _portals;
     /// <summary>The shield service also holds the block list the Shields dialog counts.</summary>

@@ -21,6 +21,14 @@ public sealed partial class MainWindow : Window
 
     private void PortalService_ActivePortalChanged(object? sender, PortalItem? activePortal)
     {
+        // A portal seen for the first time, such as the one PortalService opens after the last
+        // one closes, gets its events here, and the start page when it has no address.
+        if (activePortal != null && !_hookedPortals.Contains(activePortal))
+        {
+            HookCoreEvents(activePortal);
+            if (string.IsNullOrEmpty(activePortal.Url)) GoToStartPage();
+        }
+
         // A XAML element can have only one parent, so the host is cleared before the active page
         // view is added.
         PortalHostContainer.Children.Clear();
@@ -58,6 +66,8 @@ public sealed partial class MainWindow : Window
     private void HookCoreEvents(PortalItem portal)
     {
         if (portal.PageView == null) return;
+        // Each portal is hooked once, whichever of its openers gets here first.
+        if (!_hookedPortals.Add(portal)) return;
 
         var browser = portal.PageView.BrowserControl;
         if (browser.CoreWebView2 != null)
@@ -99,6 +109,9 @@ public sealed partial class MainWindow : Window
         // WebResourceRequested.
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
         core.WebResourceRequested += Core_WebResourceRequested;
+        core.WebResourceRequested += Core_StripThirdPartyCookies;
+        // The page scripts of the shield settings are added to this portal as to the others.
+        _ = ApplyShieldScriptsAsync();
         core.ContextMenuRequested += OnPortalContextMenuRequested;
         core.NewWindowRequested += OnPortalNewWindowRequested;
     }

@@ -87,7 +87,8 @@ public sealed class BookmarkService
 
     /// <summary>
     /// An http or https address in one form: a bare host gets https://, the scheme and host are
-    /// lowercased and the fragment is dropped. Anything else gives null.
+    /// lowercased and the fragment is dropped. Anything else, a name:password@ part included,
+    /// gives null.
     /// </summary>
     public static string? NormalizeUrl(string? url)
     {
@@ -96,7 +97,7 @@ public sealed class BookmarkService
         if (!text.Contains("://")) text = "https://" + text;
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) ||
             (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) ||
-            !uri.Host.Contains('.'))
+            !uri.Host.Contains('.') || uri.UserInfo.Length > 0)
         {
             return null;
         }
