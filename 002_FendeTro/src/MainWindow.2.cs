@@ -564,6 +564,12 @@ public sealed partial class MainWindow : Window
 
     private void Speech_SpeakingChanged(bool speaking)
     {
+        // The media player reports the end of reading from its own thread.
+        if (!DispatcherQueue.HasThreadAccess)
+        {
+            DispatcherQueue.TryEnqueue(() => Speech_SpeakingChanged(speaking));
+            return;
+        }
         _isReadingAloudLoading = false;
         ReadAloudButton.Content = speaking ? "⏹️" : "🔊";
         ToolTipService.SetToolTip(ReadAloudButton, speaking ? "Stop reading" : "Read this page out loud");

@@ -171,7 +171,7 @@ namespace FendeTro.Services
         /// Returns the exception rather than throwing it, so the caller throws. 404, 429 and
         /// 500/502/503/504 move on to the next brain. Every other status ends the ask.
         /// </summary>
-        private static Exception ClassifyError(System.Net.HttpStatusCode status, string errorText)
+        internal static Exception ClassifyError(System.Net.HttpStatusCode status, string errorText)
         {
             // Try to read the human message Google sent, but fall back gracefully.
             // Rather than copy Google's own wording, which is meant for a developer
@@ -223,7 +223,7 @@ namespace FendeTro.Services
             }
         }
 
-        private static string ExtractText(string data)
+        internal static string ExtractText(string data)
         {
             try
             {

@@ -120,7 +120,7 @@ public sealed class SpeechService
         _ => preset.ToString()
     };
 
-    private List<string> ChunkText(string text, int maxLen = 600)
+    internal List<string> ChunkText(string text, int maxLen = 600)
     {
         var chunks = new List<string>();
         // Line endings are normalized so the split on '\n' handles CRLF and lone CR text alike.
