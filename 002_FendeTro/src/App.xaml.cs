@@ -31,6 +31,8 @@ public partial class App : Application
     {
         if (!OperatingSystem.IsWindows()) return;
         Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", AppContext.BaseDirectory);
+        // The folder counts for this process only, not for processes it starts.
+        Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
     }
 }

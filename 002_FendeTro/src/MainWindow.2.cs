@@ -917,8 +917,8 @@ public sealed partial class MainWindow : Window
                 engines = _engines.All,
                 trustedHosts = _trust.TrustedHosts,
                 portals = _portalService.Portals.Select(p => new { p.Id, p.Title, kind = p.Kind == PortalKind.Trusted ? "Trusted" : "Private", p.ColorHex }),
-                accounts = _vault.GetAll().Where(v => v.CardDetails == null).Select(v => new { v.Id, v.Title, v.Username, v.Url }),
-                cards = _vault.GetAll().Where(v => v.CardDetails != null).Select(v => new { v.Id, v.Title, v.CardDetails!.CardType, last4 = v.CardDetails.Number.Length >= 4 ? v.CardDetails.Number[^4..] : v.CardDetails.Number }),
+                accounts = _portals.LoadVaultEntries().Where(v => v.CardDetails == null).Select(v => new { v.Id, v.Title, v.Username, v.Url }),
+                cards = _portals.LoadVaultEntries().Where(v => v.CardDetails != null).Select(v => new { v.Id, v.Title, v.CardDetails!.CardType, last4 = v.CardDetails.Number.Length >= 4 ? v.CardDetails.Number[^4..] : v.CardDetails.Number }),
                 shields = ShieldSettingsStore.Current,
                 focusRuler = _focusRulerOn,
                 version = UpdateService.CurrentVersion

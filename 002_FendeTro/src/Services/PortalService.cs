@@ -200,7 +200,7 @@ public sealed class PortalService
         }
     }
 
-        public void TogglePortalKind(PortalItem portal)
+    public void TogglePortalKind(PortalItem portal)
     {
         portal.Kind = portal.Kind == PortalKind.Public ? PortalKind.Private : PortalKind.Public;
         PortalsChanged?.Invoke(this, EventArgs.Empty);
