@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 
 namespace FendeTro.Tests;
@@ -22,5 +23,8 @@ internal static class TestMachine
         Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:9");
         NativeLibrary.SetDllImportResolver(typeof(FendeTro.Services.GeminiModelStore).Assembly, (name, assembly, path) =>
             name == "winsqlite3.dll" ? NativeLibrary.Load("libsqlite3.so.0") : IntPtr.Zero);
+        // WinRT's half-built module object (no COM off Windows) throws again in its finalizer; only that is let pass.
+        ExceptionHandling.SetUnhandledExceptionHandler(ex =>
+            ex is DllNotFoundException && ex.Message.Contains("api-ms-win-core-com-l1-1-0.dll"));
     }
 }
