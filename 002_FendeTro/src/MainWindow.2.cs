@@ -908,6 +908,11 @@ public sealed partial class MainWindow : Window
     {
         try
         {
+            if (!IsStartPage(core.Source))
+            {
+                return;
+            }
+
             var state = JsonSerializer.Serialize(new
             {
                 type = "state",
