@@ -368,6 +368,12 @@ public sealed partial class MainWindow : Window
             try { raw = JsonSerializer.Deserialize<string>(raw); } catch { }
         }
         var info = JsonSerializer.Deserialize<JsonElement>(raw);
+        // A script that failed on the page gives null, not the object it returns.
+        if (info.ValueKind != JsonValueKind.Object)
+        {
+            ShowWarning("Your card details could not be filled in on this page.");
+            return;
+        }
         AutoFillInteropLogger.LogCardFillResult(
             core.Source ?? "about:blank",
             info.TryGetProperty("scheme", out _),
@@ -784,7 +790,7 @@ public sealed partial class MainWindow : Window
                     if (existing.Count > 0 && root.TryGetProperty("forceDuplicate", out var forceDup) &&
                         forceDup.ValueKind == JsonValueKind.True)
                     {
-                        _portals.DeleteVaultEntries(existing.Select(e => e.Id));
+                        // A confirmed duplicate is saved as a separate copy; the saved cards stay.
                     }
                     else if (existing.Count > 0)
                     {
@@ -1055,19 +1061,22 @@ public sealed partial class MainWindow : Window
             var text = System.Text.Json.JsonSerializer.Deserialize<string>(result) ?? "";
             
             var safeUrl = url.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-            var safeText = (text ?? "").Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", " ").Replace("\n", " ");
+            // The page's lines are kept and long ones wrapped, each shown on a line of its own (T*).
+            var wrapped = System.Text.RegularExpressions.Regex.Replace((text ?? "").Replace("\r", ""), @"(.{1,90})(?:\s+|$)", "$1\n");
+            var safeText = wrapped.TrimEnd('\n').Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\n", ") Tj T* (");
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("%PDF-1.1");
             sb.AppendLine("1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj");
             sb.AppendLine("2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj");
             sb.AppendLine("3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >> endobj");
-            var contentStream = "BT /F1 12 Tf 50 720 Td (FendeTro Print View) Tj ET\nBT /F1 10 Tf 50 700 Td (" + safeUrl + ") Tj ET\nBT /F1 10 Tf 50 650 Td (" + safeText + ") Tj ET";
+            var contentStream = "BT /F1 12 Tf 50 720 Td (FendeTro Print View) Tj ET\nBT /F1 10 Tf 50 700 Td (" + safeUrl + ") Tj ET\nBT /F1 10 Tf 12 TL 50 650 Td (" + safeText + ") Tj ET";
             sb.AppendLine($"4 0 obj << /Length {contentStream.Length} >> stream");
             sb.AppendLine(contentStream);
             sb.AppendLine("endstream endobj");
-            sb.AppendLine("5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> endobj");
+            sb.AppendLine("5 0 obj << /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >> endobj");
             sb.AppendLine("trailer << /Root 1 0 R >>");
-            System.IO.File.WriteAllText(outPath, sb.ToString());
+            // One byte a character, so /Length counts the stream's bytes; other characters become '?'.
+            System.IO.File.WriteAllText(outPath, sb.ToString(), System.Text.Encoding.Latin1);
             
             var psi = new System.Diagnostics.ProcessStartInfo
             {

@@ -142,7 +142,7 @@ namespace FendeTro
             "        var cls = String(element.className || '').toLowerCase();\r\n" +
             "        var looksLikeClock = /timer|countdown|clock|ticking|deadline/.test(id + ' ' + cls + ' ' + tagLower);\r\n" +
             "        var short = words.trim().length < 60;\r\n" +
-            "        if (looksLikeClock && COUNTDOWN.test(words) && /minute|second|left|ends|hurry|expire/i.test(words)) {\r\n" +
+            "        if (short && looksLikeClock && COUNTDOWN.test(words) && /minute|second|left|ends|hurry|expire/i.test(words)) {\r\n" +
             "            mark(element, 'This ticking clock tries to rush you. You can ignore it and take your time.');\r\n" +
             "        }\r\n" +
             "    }\r\n" +
@@ -223,8 +223,8 @@ namespace FendeTro
             "    }\r\n" +
             "\r\n" +
             "    function addNote(form, words) {\r\n" +
-            "        var existing = form.querySelector('.' + NOTE_CLASS);\r\n" +
-            "        if (existing) { return; }\r\n" +
+            "        var existing = form.previousElementSibling;\r\n" +
+            "        if (existing && existing.classList.contains(NOTE_CLASS)) { return; }\r\n" +
             "        var note = document.createElement('div');\r\n" +
             "        note.className = NOTE_CLASS;\r\n" +
             "        note.textContent = words;\r\n" +

@@ -307,7 +307,7 @@ namespace FendeTro
             }
             catch
             {
-                // Card boxes could not be filled.
+                ShowWarning("Your card could not be filled in on this page. Please try again.");
             }
         }
 
@@ -335,6 +335,7 @@ namespace FendeTro
             }
             catch
             {
+                ShowWarning("Your sign-in could not be filled in on this page. Please try again.");
             }
         }
     }

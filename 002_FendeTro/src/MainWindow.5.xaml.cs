@@ -18,7 +18,8 @@ namespace FendeTro
             // until then.
             if (ActiveBrowser?.CoreWebView2 == null) return;
 
-            // This flag, not the script's result, decides the button's look below.
+            // The script's result, or the flip here when the script fails, decides the button's
+            // look below, so a reading view closed inside the page is seen as off.
             _readerOn = !_readerOn;
 
             try
@@ -27,7 +28,7 @@ namespace FendeTro
                 // stripped, so the live page is left as it was. z-index 2147483647 is the largest
                 // 32-bit value, which puts the overlay above page content. Body overflow stays
                 // hidden while the overlay is open, and both close paths clear it.
-                await ActiveBrowser.ExecuteScriptAsync(@"(function () {
+                _readerOn = await ActiveBrowser.ExecuteScriptAsync(@"(function () {
     var READER_ID = '__garnono_reader_overlay';
     var existing = document.getElementById(READER_ID);
     if (existing) {
@@ -90,7 +91,7 @@ namespace FendeTro
     document.body.appendChild(overlay);
 
     return 'success';
-})();");
+})();") == "\"success\"";
             }
             catch
             {

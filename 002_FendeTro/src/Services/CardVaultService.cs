@@ -149,9 +149,8 @@ namespace FendeTro.Services
                     .FirstOrDefault(c => c.Resource == Resource && c.UserName == id);
                 if (entry is not null) _vault.Remove(entry);
             }
-            catch { /* nothing to remove */ }
-            // The card is dropped from memory even when no vault entry was found or removal
-            // failed.
+            catch { return false; /* the card stays, in the vault and in memory */ }
+            // The card is dropped from memory also when no vault entry was found.
             _unlocked.RemoveAll(c => c.Id == id);
             return true;
         }

@@ -20,6 +20,10 @@ namespace FendeTro.Services
         /// again.
         /// </summary>
         private int _nextId = 1;
+        /// <summary>Set when the saved file could not be read; it is kept aside before the next save.</summary>
+        private bool _unreadable;
+        /// <summary>One save at a time, so an older list never overwrites a newer one.</summary>
+        private readonly SemaphoreSlim _saveLock = new(1, 1);
 
         private PasswordVaultService(CryptoService crypto) { _crypto = crypto; }
 
@@ -195,14 +199,19 @@ namespace FendeTro.Services
                 _nextId = Math.Max(_nextId, data?.NextId ?? 0);
             }
             catch (FileNotFoundException) { /* no saved logins yet */ }
-            catch { /* unreadable / corrupt vault - start empty */ }
+            catch { _unreadable = true; /* unreadable / corrupt vault - start empty, the file is kept aside */ }
         }
 
         private async Task SaveAsync()
         {
+            await _saveLock.WaitAsync();
             try
             {
                 var folder = await StorageFolder.GetFolderFromPathAsync(AppDataHelper.LocalFolderPath);
+                // The logins of a file that could not be read are kept under another name, not replaced.
+                if (_unreadable && await folder.TryGetItemAsync(FileName) is StorageFile old)
+                    await old.RenameAsync(FileName + ".unreadable", NameCollisionOption.GenerateUniqueName);
+                _unreadable = false;
 
                 // Each save rewrites the whole file from the in-memory list.
                 var file = await folder.CreateFileAsync(FileName, CreationCollisionOption.ReplaceExisting);
@@ -211,6 +220,7 @@ namespace FendeTro.Services
                 await FileIO.WriteTextAsync(file, json);
             }
             catch { /* best effort - in-memory list still usable */ }
+            finally { _saveLock.Release(); }
         }
 
         private static string? CleanText(string? text)

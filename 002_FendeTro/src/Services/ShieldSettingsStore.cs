@@ -34,6 +34,8 @@ public static class ShieldSettingsStore
 
     public static ShieldSettings Current { get; } = new ShieldSettings();
     public static event Action? Changed;
+    /// <summary>One write at a time, so the newest settings are the ones left in the file.</summary>
+    private static readonly System.Threading.SemaphoreSlim SaveLock = new(1, 1);
 
     /// <summary>Load saved toggles into <see cref="Current"/>.</summary>
     public static async Task LoadAsync()
@@ -76,11 +78,13 @@ public static class ShieldSettingsStore
         // Listeners run before the write, so they see the change even if saving fails. Because
         // this is async void, callers cannot await the save.
         Changed?.Invoke();
+        await SaveLock.WaitAsync();
         try
         {
             string json = JsonSerializer.Serialize(Current);
             await File.WriteAllTextAsync(FilePath, json);
         }
         catch { }
+        finally { SaveLock.Release(); }
     }
 }

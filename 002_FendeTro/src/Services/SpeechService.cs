@@ -51,8 +51,8 @@ public sealed class SpeechService
         var token = _cancelTokenSource.Token;
 
         // This check comes after Stop, so an empty or whitespace-only request still silences
-        // current speech and then returns false.
-        if (string.IsNullOrWhiteSpace(text)) return false;
+        // current speech and then returns false, with nothing left speaking.
+        if (string.IsNullOrWhiteSpace(text)) { _cancelTokenSource = null; return false; }
 
         // AI voices: Gemini with the stored key
         if (IsGeminiVoice(preset))
@@ -65,8 +65,12 @@ public sealed class SpeechService
                 if (await SpeakGeminiChunkedAsync(text, preset, apiKey, token)) return true;
             }
         }
+        // A reading stopped while Gemini audio was fetched or played is not read again locally.
+        if (token.IsCancellationRequested) return true;
 
-        // Local OS WinRT Speech (also the fallback when Gemini fails)
+        // Local OS WinRT Speech (also the fallback when Gemini fails); from here its player tells
+        // whether it is speaking.
+        _cancelTokenSource = null;
         return await SpeakLocalAsync(text, preset);
     }
 
@@ -270,10 +274,16 @@ public sealed class SpeechService
                                 bool turnComplete = false;
                                 while (!turnComplete && ws.State == System.Net.WebSockets.WebSocketState.Open)
                                 {
-                                    result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+                                    // A message can come in several frames; it is read whole before parsing.
+                                    using var frames = new MemoryStream();
+                                    do
+                                    {
+                                        result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), token);
+                                        frames.Write(buffer, 0, result.Count);
+                                    } while (!result.EndOfMessage && result.MessageType != System.Net.WebSockets.WebSocketMessageType.Close);
                                     if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) break;
 
-                                    string message = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                                    string message = Encoding.UTF8.GetString(frames.ToArray());
                                     // The turn end is found by matching text, in both spacings,
                                     // rather than by parsing the JSON. Audio in the same message
                                     // is still extracted below.
@@ -343,6 +353,8 @@ public sealed class SpeechService
                 if (firstSuccess)
                 {
                     if (playbackTask != null) await playbackTask;
+                    // A reading that ended by itself leaves nothing speaking.
+                    if (!token.IsCancellationRequested) _cancelTokenSource = null;
                     // Hide speaker animation after finishing
                     SpeakingChanged?.Invoke(false);
                     return true;
@@ -419,6 +431,9 @@ public sealed class SpeechService
         // Raw PCM is assumed to be 24000 Hz, mono, 16-bit, matching the rate=24000 mimeType noted
         // in ExtractAudioBytes.
         byte[] wavBytes = EnsureWavHeader(audioBytes, 24000, 1, 16);
+        // The previous chunk's player has finished; disposing it lets go of the file.
+        _player?.Dispose();
+        _player = null;
         await File.WriteAllBytesAsync(tempWavPath, wavBytes, token);
 
         var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(tempWavPath);
@@ -547,7 +562,7 @@ public sealed class SpeechService
 
         try
         {
-            var synth = new SpeechSynthesizer { Voice = voice };
+            using var synth = new SpeechSynthesizer { Voice = voice };
             // Rates are multipliers of the voice's default speed in SSML prosody. For example, 0.8
             // is 80% speed.
             string rate = preset switch

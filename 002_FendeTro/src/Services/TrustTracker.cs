@@ -20,6 +20,8 @@ public sealed class TrustTracker
 
     private readonly HashSet<string> _visited = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _trusted = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>One save at a time, so an older snapshot never overwrites a newer one.</summary>
+    private readonly System.Threading.SemaphoreSlim _saveLock = new(1, 1);
 
     private sealed class TrustData
     {
@@ -104,6 +106,7 @@ public sealed class TrustTracker
 
     private async Task SaveAsync()
     {
+        await _saveLock.WaitAsync();
         try
         {
             var data = new TrustData
@@ -120,5 +123,6 @@ public sealed class TrustTracker
         {
             // Saving trust data is best-effort; never block the browser.
         }
+        finally { _saveLock.Release(); }
     }
 }

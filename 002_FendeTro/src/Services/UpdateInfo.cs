@@ -7,4 +7,6 @@ public sealed class UpdateInfo
     public string ReleaseNotes { get; set; } = "";
     public string DownloadUrl { get; set; } = "";
     public string InstallerUrl { get; set; } = "";
+    /// <summary>The installer's SHA-256 in hex; a download that does not match it is never run.</summary>
+    public string Sha256 { get; set; } = "";
 }

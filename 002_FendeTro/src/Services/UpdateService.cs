@@ -66,7 +66,7 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// Downloads the installer/update package and launches it.
+    /// Downloads the installer/update package and launches it when its SHA-256 matches the manifest.
     /// </summary>
     public async Task<bool> DownloadAndInstallUpdateAsync(UpdateInfo info)
     {
@@ -80,6 +80,9 @@ public sealed class UpdateService
 
             using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
             var bytes = await client.GetByteArrayAsync(url);
+            // Only the installer the manifest names by its hash is saved and started.
+            if (!Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes))
+                    .Equals(info.Sha256.Trim(), StringComparison.OrdinalIgnoreCase)) return false;
 
             string fileName = Path.GetFileName(new Uri(url).LocalPath);
             if (string.IsNullOrWhiteSpace(fileName))

@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using FendeTro.Models;
 using FendeTro.Services;
 
@@ -117,5 +119,43 @@ public class SpeechChunkTests
         var chunks = SpeechService.Current.ChunkText(text, 40);
         Assert.Equal(new[] { "First line. Second line.", "Third " + new string('x', 20), new string('y', 40) }, chunks);
         Assert.Empty(SpeechService.Current.ChunkText(" \n \r\n", 40));
+    }
+
+    [Fact]
+    public async Task AReadingWithNoWordsLeavesNothingSpeaking()
+    {
+        Assert.False(await SpeechService.Current.SpeakAsync(" \n ", VoicePreset.Calm));
+        Assert.False(SpeechService.Current.IsSpeaking);
+    }
+}
+
+public class UpdateServiceTests
+{
+    [Fact]
+    public async Task AnInstallerThatDoesNotMatchTheManifestsHashIsNeitherSavedNorStarted()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            context.Response.OutputStream.Write("a damaged download"u8);
+            context.Response.Close();
+        });
+        var name = "FendeTro.Update." + Guid.NewGuid().ToString("N") + ".exe";
+        var info = new UpdateInfo
+        {
+            Version = "99.0.0",
+            InstallerUrl = $"http://127.0.0.1:{port}/{name}",
+            Sha256 = Convert.ToHexString(SHA256.HashData("the installer"u8))
+        };
+
+        Assert.False(await UpdateService.Current.DownloadAndInstallUpdateAsync(info));
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), name)));
     }
 }

@@ -7,8 +7,8 @@ namespace FendeTro.Tests;
 /// <summary>
 /// Before any test: the app's local folder goes to a fresh temporary folder (through
 /// XDG_DATA_HOME, which LocalApplicationData follows here), web requests go to a closed port
-/// on this machine so no test reaches the internet, and Windows' winsqlite3 is this machine's
-/// SQLite library.
+/// on this machine so no test reaches the internet (those to a test's own server on this machine
+/// go straight to it), and Windows' winsqlite3 is this machine's SQLite library.
 /// </summary>
 internal static class TestMachine
 {
@@ -21,6 +21,7 @@ internal static class TestMachine
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Environment.SetEnvironmentVariable("HTTPS_PROXY", "http://127.0.0.1:9");
         Environment.SetEnvironmentVariable("HTTP_PROXY", "http://127.0.0.1:9");
+        Environment.SetEnvironmentVariable("NO_PROXY", "127.0.0.1");
         NativeLibrary.SetDllImportResolver(typeof(FendeTro.Services.GeminiModelStore).Assembly, (name, assembly, path) =>
             name == "winsqlite3.dll" ? NativeLibrary.Load("libsqlite3.so.0") : IntPtr.Zero);
         // WinRT's half-built module object (no COM off Windows) throws again in its finalizer; only that is let pass.
