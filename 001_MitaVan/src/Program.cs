@@ -60,7 +60,8 @@ namespace MitaVan
             try
             {
                 var assembly = Assembly.GetExecutingAssembly();
-                using var dialogStream = assembly.GetManifestResourceStream("MitaVan.dialog.bmp");
+                // The image reads from its stream for as long as it lives, so the stream stays open.
+                var dialogStream = assembly.GetManifestResourceStream("MitaVan.dialog.bmp");
                 if (dialogStream != null)
                 {
                     _dialogPicture.Image = Image.FromStream(dialogStream);
@@ -184,6 +185,7 @@ namespace MitaVan
                             process.WaitForExit(3000);
                         }
                         catch { }
+                        finally { process.Dispose(); }
                     }
 
                     // 2. Clean existing directory
@@ -272,7 +274,9 @@ namespace MitaVan
                 // CRLF line ends and quoted paths let cmd handle folders with spaces. The same
                 // shortcut paths as CreateShortcut are deleted, and a desktop link that was never
                 // made is ignored.
+                // The script is UTF-8, so it switches cmd to UTF-8 (code page 65001) before any path.
                 string uninstallScript = "@echo off\r\n" +
+                                       "chcp 65001 >nul\r\n" +
                                        "taskkill /f /im FendeTro.exe >nul 2>&1\r\n" +
                                        "reg delete \"HKCU\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\FendeTro\" /f >nul 2>&1\r\n" +
                                        "del /q \"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", "Garnono Browser.lnk") + "\" >nul 2>&1\r\n" +

@@ -38,6 +38,8 @@ public class InstallTests
         Assert.True(File.Exists(Path.Combine(target, "FendeTro.exe")));
         Assert.True(File.Exists(Path.Combine(target, "Assets", "app.ico")));
         var script = File.ReadAllText(Path.Combine(target, "uninstall.cmd"));
+        // cmd reads the UTF-8 paths only after switching to code page 65001.
+        Assert.StartsWith("@echo off\r\nchcp 65001 >nul\r\n", script);
         Assert.Contains("rd /s /q \"" + target + "\"", script);
         Assert.Contains("Garnono Browser.lnk", script);
 
