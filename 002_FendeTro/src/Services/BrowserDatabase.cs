@@ -43,11 +43,6 @@ public sealed class BrowserDatabase
 
     public IReadOnlyList<CredentialEntry> LoadVaultEntries() => Vault?.GetAll() ?? new List<CredentialEntry>();
 
-    public void DeleteVaultEntries(IEnumerable<int> ids)
-    {
-        foreach (var id in ids.ToList()) Vault?.Remove(id);
-    }
-
     /// <summary>A store that cannot be opened loses this one write or read; browsing goes on.</summary>
     private static void Run(Action<GeminiModelStore.Connection> work)
     {
