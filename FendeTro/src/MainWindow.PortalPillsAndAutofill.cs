@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
                     : $"Portal \"{portal.Title}\" is now Private: All cookies and session data will be wiped on close.");
             };
 
-            var page = new TextBlock
+            var titleText = new TextBlock
             {
                 Text = portal.Title,
                 FontSize = 11,
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             };
             stack.Children.Add(trustedBtn);
             stack.Children.Add(new Border { Width = 1, Height = 14, Background = WinUiPanel2Brush ?? new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 38, 45, 54)) });
-            stack.Children.Add(page);
+            stack.Children.Add(titleText);
             stack.Children.Add(closeBtn);
             container.Child = stack;
 
@@ -182,7 +182,7 @@ public sealed partial class MainWindow : Window
             !Uri.TryCreate(pageUrl, UriKind.Absolute, out var uri))
             return;
 
-        var candidates = _credStore.FindForUrl(uri);
+        var candidates = _vault.FindForUrl(uri);
         if (candidates.Count == 0)
         {
             string reason;
@@ -213,7 +213,7 @@ public sealed partial class MainWindow : Window
             btn.Click += (s, args) =>
             {
                 dialog.Hide();
-                var pass = _credStore.GetPassword(c);
+                var pass = _vault.GetPassword(c);
                 FillLoginOnPage(c, pass);
             };
 

@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
                 var encoded = System.Text.Json.JsonSerializer.Deserialize<string>(t.Result);
                 if (!string.IsNullOrWhiteSpace(encoded))
                 {
-                    await _searchIndex.AddDocumentAsync(title, url, encoded);
+                    await _browserDatabase.AddDocumentAsync(title, url, encoded);
                 }
             }
             catch { }
@@ -240,7 +240,7 @@ public sealed partial class MainWindow : Window
     private async void ShieldsButton_Click(object sender, RoutedEventArgs e)
     {
         var panel = new StackPanel { Spacing = 10 };
-        var blockAds = new CheckBox { Content = $"Block ads & trackers ({_shieldList.BlockedHosts.Count} hosts)", IsChecked = ShieldSettingsStore.Current.BlockAds };
+        var blockAds = new CheckBox { Content = $"Block ads & trackers ({_shields.BlockedHosts.Count} hosts)", IsChecked = ShieldSettingsStore.Current.BlockAds };
         var cookies = new CheckBox { Content = "Block third-party cookies", IsChecked = ShieldSettingsStore.Current.BlockThirdPartyCookies };
         var fp = new CheckBox { Content = "Resist fingerprinting", IsChecked = ShieldSettingsStore.Current.ResistFingerprinting };
         var hideScrollbar = new CheckBox { Content = "Hide scrollbar", IsChecked = ShieldSettingsStore.Current.HideScrollbar };
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
             s.BlockListUrl = listUrl.Text;
             s.RefreshIntervalDays = (int)refreshDays.Value;
         });
-        await _shieldList.RefreshAsync();
+        await _shields.RefreshAsync();
     }
 
     private async void VaultButton_Click(object sender, RoutedEventArgs e)
@@ -416,7 +416,7 @@ public sealed partial class MainWindow : Window
         }
 
         await _portalService.WipeProfileDataAsync();
-        _portals.WipePermanent(deleteHistory: true);
+        _browserDatabase.WipePermanent(deleteHistory: true);
         _bookmarks.WipePermanent();
         _trust.WipePermanent();
         await _engines.WipePermanentAsync();
@@ -639,7 +639,7 @@ public sealed partial class MainWindow : Window
                 break;
 
             case "addEngine":
-                var newEngine = SearchEngine.TryFromId(GetString(root, "value") ?? "");
+                var newEngine = SearchEngine.TryFromAddress(GetString(root, "value") ?? "");
                 if (newEngine is null)
                 {
                     PushStartPageNote(core, "That address is not valid.");
@@ -784,7 +784,7 @@ public sealed partial class MainWindow : Window
                         PushStartPageNote(core, "This card number does not pass a basic validity check - please recheck, it may have been read incorrectly.");
                     }
 
-                    var existing = _portals.LoadVaultEntries()
+                    var existing = _browserDatabase.LoadVaultEntries()
                         .Where(e => string.Equals(e.CardDetails?.CardNumber ?? "", cardNum, StringComparison.OrdinalIgnoreCase))
                         .ToList();
                     if (existing.Count > 0 && root.TryGetProperty("forceDuplicate", out var forceDup) &&
@@ -844,7 +844,7 @@ public sealed partial class MainWindow : Window
                         if (settingsEl.TryGetProperty("blockListUrl", out var v4)) s.BlockListUrl = v4.GetString() ?? "";
                         if (settingsEl.TryGetProperty("refreshIntervalDays", out var v5)) s.RefreshIntervalDays = v5.GetInt32();
                     });
-                    _ = _shieldList.RefreshAsync();
+                    _ = _shields.RefreshAsync();
                     PushStartPageNote(core, "Privacy shields updated.");
                     PushStartPageState(core);
                 }
@@ -855,7 +855,7 @@ public sealed partial class MainWindow : Window
                 var portal = _portalService.Portals.FirstOrDefault(p => p.Id == id);
                 if (portal is not null && portal.Kind != PortalKind.Default)
                 {
-                    _portals.DeletePortal(portal.Id);
+                    _browserDatabase.DeletePortal(portal.Id);
                     _bookmarks.RemoveWhere(b => string.Equals(b.Instance, portal.Title, StringComparison.OrdinalIgnoreCase));
                     await _portalService.ClosePortalAsync(portal);
                 }
@@ -868,7 +868,7 @@ public sealed partial class MainWindow : Window
                 if (cPortal is not null && cColor is not null)
                 {
                     cPortal.ColorHex = cColor;
-                    _portals.UpdatePortal(cPortal);
+                    _browserDatabase.UpdatePortal(cPortal);
                     RenderPortalPills();
                     PushStartPageState(core);
                 }
@@ -887,7 +887,7 @@ public sealed partial class MainWindow : Window
                     ColorHex = pColor,
                     Kind = pKind
                 };
-                _portals.UpsertPortal(newPortal);
+                _browserDatabase.UpsertPortal(newPortal);
                 _ = _portalService.OpenPortalAsync(newPortal);
                 ToggleStartPageAsync();
                 break;
@@ -928,8 +928,8 @@ public sealed partial class MainWindow : Window
                 engines = _engines.All,
                 trustedHosts = _trust.TrustedHosts,
                 portals = _portalService.Portals.Select(p => new { p.Id, p.Title, kind = p.Kind == PortalKind.Trusted ? "Trusted" : "Private", p.ColorHex }),
-                accounts = _portals.LoadVaultEntries().Where(v => v.CardDetails == null).Select(v => new { v.Id, v.Title, v.Username, v.Url }),
-                cards = _portals.LoadVaultEntries().Where(v => v.CardDetails != null).Select(v => new { v.Id, v.Title, v.CardDetails!.CardType, last4 = v.CardDetails.Number.Length >= 4 ? v.CardDetails.Number[^4..] : v.CardDetails.Number }),
+                accounts = _browserDatabase.LoadVaultEntries().Where(v => v.CardDetails == null).Select(v => new { v.Id, v.Title, v.Username, v.Url }),
+                cards = _browserDatabase.LoadVaultEntries().Where(v => v.CardDetails != null).Select(v => new { v.Id, v.Title, v.CardDetails!.CardType, last4 = v.CardDetails.Number.Length >= 4 ? v.CardDetails.Number[^4..] : v.CardDetails.Number }),
                 shields = ShieldSettingsStore.Current,
                 focusRuler = _focusRulerOn,
                 version = UpdateService.CurrentVersion

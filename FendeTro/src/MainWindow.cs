@@ -17,22 +17,18 @@ namespace FendeTro;
 
 public sealed partial class MainWindow : Window
 {
-    private readonly FendeTro.Services.TrustTracker _trust = new();
-    private readonly FendeTro.Services.ShieldService _shields = new();
+    private readonly TrustTracker _trust = new();
+    private readonly ShieldService _shields = new();
     private readonly SpeechService _speech = SpeechService.Current;
     private readonly WindDownService _windDown = new();
     private readonly BookmarkService _bookmarks = new();
     private readonly SearchEngineService _engines = new();
     private readonly PortalService _portalService = new();
-    private readonly BrowserDatabase _portals = new();
+    /// <summary>The named portals and the page history.</summary>
+    private readonly BrowserDatabase _browserDatabase = new();
     private readonly HashSet<PortalItem> _hookedPortals = new();
-    /// <summary>The page history is kept in the same browser database.</summary>
-    private BrowserDatabase _searchIndex => _portals;
-    /// <summary>The shield service also holds the block list the Shields dialog counts.</summary>
-    private ShieldService _shieldList => _shields;
     /// <summary>One vault for sign-ins (and the cards the start page saves), opened at start.</summary>
     private PasswordVaultService _vault = null!;
-    private PasswordVaultService _credStore => _vault;
     private CardVaultService _cardStore = null!;
 
     private bool _readerOn;
@@ -161,7 +157,7 @@ public sealed partial class MainWindow : Window
         await _engines.LoadAsync();
         _vault = (await PasswordVaultService.CreateAsync())!;
         _cardStore = (await CardVaultService.CreateAsync())!;
-        _portals.Vault = _vault;
+        _browserDatabase.Vault = _vault;
 
         // These handlers are attached before the first portal is created, so its creation is seen.
         _portalService.ActivePortalChanged += PortalService_ActivePortalChanged;

@@ -150,7 +150,7 @@ public static class SearchEngine
     /// An https or http address with {0} or %s where the search words go, for example
     /// "https://search.example/?q=%s". Its host names the engine. Anything else gives null.
     /// </summary>
-    public static SearchEngineService.EngineInfo? TryFromId(string value)
+    public static SearchEngineService.EngineInfo? TryFromAddress(string value)
     {
         var template = (value ?? "").Trim().Replace("%s", "{0}");
         if (!template.Contains("{0}") ||

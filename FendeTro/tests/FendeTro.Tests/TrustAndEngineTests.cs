@@ -57,15 +57,15 @@ public class SearchEngineServiceTests
     public void AddedEnginesCanBeChosenAndRemovedButBuiltInOnesStay()
     {
         var engines = new SearchEngineService();
-        Assert.Null(SearchEngine.TryFromId("https://search.example/?q="));
-        Assert.Null(SearchEngine.TryFromId("ftp://search.example/?q=%s"));
-        Assert.Null(SearchEngine.TryFromId("https://search.example/{1}?q=%s"));
-        var custom = SearchEngine.TryFromId("https://Search.Example/find?q=%s")!;
+        Assert.Null(SearchEngine.TryFromAddress("https://search.example/?q="));
+        Assert.Null(SearchEngine.TryFromAddress("ftp://search.example/?q=%s"));
+        Assert.Null(SearchEngine.TryFromAddress("https://search.example/{1}?q=%s"));
+        var custom = SearchEngine.TryFromAddress("https://Search.Example/find?q=%s")!;
         Assert.Equal(("search.example", "https://Search.Example/find?q={0}"), (custom.Id, custom.SearchTemplate));
 
         Assert.True(engines.AddCustom(custom));
         Assert.False(engines.AddCustom(custom));
-        Assert.False(engines.AddCustom(SearchEngine.TryFromId("https://www.bing.com/search?q=%s")! with { Id = "other" }));
+        Assert.False(engines.AddCustom(SearchEngine.TryFromAddress("https://www.bing.com/search?q=%s")! with { Id = "other" }));
         Assert.True(engines.SetEngine("search.example"));
         Assert.Equal("https://Search.Example/find?q=news", engines.BuildSearchUrl("news"));
 
