@@ -138,7 +138,7 @@ namespace FendeTro
         {
             if (ActiveBrowser?.CoreWebView2 == null) return;
 
-            zoom = Math.Clamp(zoom, 0.5, 3.0);
+            zoom = Math.Clamp(zoom, MinZoom, MaxZoom);
             // The clamped value is stored before the script runs, so the field and the label agree
             // even if the script fails.
             _zoomFactor = zoom;
@@ -251,8 +251,7 @@ namespace FendeTro
             {
                 var presetButton = new Button { Content = $"{minutes} minutes" };
                 // Each button sets the box to its own preset.
-                var chosen = minutes;
-                presetButton.Click += (s, args) => minutesBox.Value = chosen;
+                presetButton.Click += (s, args) => minutesBox.Value = minutes;
                 presets.Children.Add(presetButton);
             }
 

@@ -117,9 +117,7 @@ namespace FendeTro
                 return;
             }
 
-            var preset = SpeechService.CurrentPreset;
-
-            if (!await _speech.SpeakAsync(text, preset))
+            if (!await _speech.SpeakAsync(text, SpeechService.CurrentPreset))
             {
                 ShowWarning("Could not start reading. Try again.");
                 _isReadingAloudLoading = false;
@@ -267,7 +265,7 @@ namespace FendeTro
                         break;
                     }
 
-                    if (_portalService.Portals.Count >= 5)
+                    if (_portalService.Portals.Count >= PortalService.MaxPortals)
                     {
                         if (_portalService.ActivePortal == null) break;
                         _portalService.ActivePortal.Kind = PortalKind.Trusted;

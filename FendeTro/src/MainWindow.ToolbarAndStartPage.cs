@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
             hasUsername: true,
             hasPassword: true);
 
-        ShowWarning(outcome.Trim('"') switch
+        ShowWarning(outcome switch
         {
             "filled" => $"\"{entry.Title}\" details filled in securely inside the website.",
             "password-only" => $"Password filled in securely. No username field was found on this page.",
@@ -1078,12 +1078,11 @@ public sealed partial class MainWindow : Window
             // One byte a character, so /Length counts the stream's bytes; other characters become '?'.
             System.IO.File.WriteAllText(outPath, sb.ToString(), System.Text.Encoding.Latin1);
             
-            var psi = new System.Diagnostics.ProcessStartInfo
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = outPath,
                 UseShellExecute = true
-            };
-            System.Diagnostics.Process.Start(psi);
+            });
 
             ShowWarning($"Automatically saved a clean PDF printout of this page to {outPath} and opened it for printing.");
         }

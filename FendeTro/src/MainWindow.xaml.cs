@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
 
                 openPrivateItem.CustomItemSelected += async (s, e) =>
                 {
-                    if (_portalService.Portals.Count < 5)
+                    if (_portalService.Portals.Count < PortalService.MaxPortals)
                     {
                         var portal = await _portalService.CreatePortalAsync(linkUri, PortalKind.Private);
                         HookCoreEvents(portal);
@@ -234,17 +234,13 @@ public sealed partial class MainWindow : Window
             args.Handled = true;
             if (string.IsNullOrWhiteSpace(args.Uri)) return;
 
-            var targetKind = PortalKind.Private;
-            bool isTrusted = false;
-            if (_bookmarks.GetAll().Any(b => Uri.TryCreate(b.Url, UriKind.Absolute, out var sUri) &&
-                                             Uri.TryCreate(args.Uri, UriKind.Absolute, out var vUri) &&
-                                             string.Equals(sUri.Host, vUri.Host, StringComparison.OrdinalIgnoreCase)))
-            {
-                isTrusted = true;
-            }
-            targetKind = isTrusted ? PortalKind.Trusted : PortalKind.Private;
+            var targetKind = _bookmarks.GetAll().Any(b => Uri.TryCreate(b.Url, UriKind.Absolute, out var sUri) &&
+                                                          Uri.TryCreate(args.Uri, UriKind.Absolute, out var vUri) &&
+                                                          string.Equals(sUri.Host, vUri.Host, StringComparison.OrdinalIgnoreCase))
+                ? PortalKind.Trusted
+                : PortalKind.Private;
 
-            if (_portalService.Portals.Count < 5)
+            if (_portalService.Portals.Count < PortalService.MaxPortals)
             {
                 var portal = await _portalService.CreatePortalAsync(args.Uri, targetKind);
                 HookCoreEvents(portal);
@@ -261,7 +257,7 @@ public sealed partial class MainWindow : Window
 
     private async void NewPortalButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_portalService.Portals.Count >= 5)
+        if (_portalService.Portals.Count >= PortalService.MaxPortals)
         {
             ShowWarning("Maximum of 5 Portals reached. Close a Portal to open a new one.");
             return;

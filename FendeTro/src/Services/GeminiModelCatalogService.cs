@@ -65,7 +65,7 @@ namespace FendeTro.Services
                 return;
             }
 
-            // 4) Nothing at all. Brains stays empty until the next try.
+            // 4) Nothing at all. Current stays empty until the next try.
             Current = new GeminiCatalog();
         }
 

@@ -315,7 +315,7 @@ public sealed partial class VaultPage : Page
         CardFormNote.Visibility = Visibility.Collapsed;
         CardForm.Visibility = Visibility.Collapsed;
         AddCardButton.Visibility = Visibility.Visible;
-        RefreshCardList(_cards.UnlockedCards!);
+        RefreshCardList(_cards.UnlockedCards);
     }
 
     /// <summary>
@@ -334,7 +334,7 @@ public sealed partial class VaultPage : Page
         if (sender is FrameworkElement element && element.Tag is CardDetails card && _cards is not null)
         {
             _cards.RemoveCard(card.Id);
-            RefreshCardList(_cards.UnlockedCards!);
+            RefreshCardList(_cards.UnlockedCards);
         }
     }
 }
