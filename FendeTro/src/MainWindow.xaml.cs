@@ -100,10 +100,10 @@ public sealed partial class MainWindow : Window
             AttachFocusRulerAsync(core);
         }
 
-        core.NavigationStarting += (s, args) => OnPortalNavigationStarting(portal, s!, args);
-        core.NavigationCompleted += (s, args) => OnPortalNavigationCompleted(portal, s!, args);
-        core.SourceChanged += (s, args) => OnPortalSourceChanged(portal, s!, args);
-        core.HistoryChanged += (s, args) => OnPortalHistoryChanged(portal, s!, args);
+        core.NavigationStarting += (s, args) => OnPortalNavigationStarting(portal, s, args);
+        core.NavigationCompleted += (s, args) => OnPortalNavigationCompleted(portal, s, args);
+        core.SourceChanged += (s, args) => OnPortalSourceChanged(portal, s, args);
+        core.HistoryChanged += (s, args) => OnPortalHistoryChanged(portal, s, args);
         core.WebMessageReceived += Core_WebMessageReceived;
         // The "*" filter with All contexts makes every request from this view raise
         // WebResourceRequested.

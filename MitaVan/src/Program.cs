@@ -146,7 +146,7 @@ namespace MitaVan
                 Cursor = Cursors.Hand
             };
             _installButton.FlatAppearance.BorderSize = 0;
-            _installButton.Click += new EventHandler(InstallButton_Click);
+            _installButton.Click += InstallButton_Click;
             Controls.Add(_installButton);
         }
 
